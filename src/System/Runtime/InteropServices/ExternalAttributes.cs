@@ -1,0 +1,99 @@
+namespace System.Runtime.InteropServices
+{
+    /// <summary>Bir yöntemin bağlandığı yerel kütüphaneyi tanımlar.</summary>
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
+    internal sealed class NativeImportAttribute : Attribute
+    {
+        public NativeImportAttribute(string libraryName)
+        {
+            LibraryName = libraryName;
+        }
+
+        /// <summary>Yerel kütüphanenin adı.</summary>
+        public string LibraryName { get; }
+        /// <summary>Kütüphanedeki dışa aktarımın adı.</summary>
+        public string EntryPoint { get; set; }
+        /// <summary>Dizgeler için kullanılan dönüştürme biçimi.</summary>
+        public StringMarshalling StringMarshalling { get; set; }
+        /// <summary>Özel dönüştürme biçiminde kullanılacak tür.</summary>
+        public Type StringMarshallingCustomType { get; set; }
+        /// <summary>Yerel çağrının son hata kodunu saklayıp saklamadığı.</summary>
+        public bool SetLastError { get; set; }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
+    public sealed class EnumeratorCancellationAttribute : Attribute
+    {
+        public EnumeratorCancellationAttribute()
+        {
+        }
+    }
+}
+
+namespace System.Diagnostics.CodeAnalysis
+{
+    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
+    internal sealed class NotNullWhenResultAttribute : Attribute
+    {
+        public NotNullWhenResultAttribute(bool returnValue)
+        {
+            ReturnValue = returnValue;
+        }
+
+        public bool ReturnValue { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
+    internal sealed class MaybeNullWhenResultAttribute : Attribute
+    {
+        public MaybeNullWhenResultAttribute(bool returnValue)
+        {
+            ReturnValue = returnValue;
+        }
+
+        public bool ReturnValue { get; }
+    }
+
+    [AttributeUsage(
+        AttributeTargets.Property | AttributeTargets.Parameter | AttributeTargets.ReturnValue,
+        AllowMultiple = true, Inherited = false)]
+    internal sealed class ParameterNameRefAttribute : Attribute
+    {
+        public ParameterNameRefAttribute(string parameterName)
+        {
+            ParameterName = parameterName;
+        }
+
+        public string ParameterName { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
+    internal sealed class ReturnsOnParameterValueAttribute : Attribute
+    {
+        public ReturnsOnParameterValueAttribute(bool parameterValue)
+        {
+            ParameterValue = parameterValue;
+        }
+
+        public bool ParameterValue { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, Inherited = false, AllowMultiple = true)]
+    internal sealed class DependsOnMembersAttribute : Attribute
+    {
+        public DependsOnMembersAttribute(string member)
+        {
+            Members = new string[] { member };
+        }
+
+        public DependsOnMembersAttribute(params string[] members)
+        {
+            Members = members;
+        }
+
+        public string[] Members { get; }
+    }
+}
