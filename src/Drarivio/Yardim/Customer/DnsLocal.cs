@@ -164,7 +164,7 @@ namespace Drarivio.Yardim.Customer
             return null;
         }
 
-        static bool IsAddress(string text)
+        public static bool IsAddress(string text)
         {
             if (string.IsNullOrEmpty(text))
                 return false;

@@ -51,9 +51,9 @@ internal sealed partial class MainForm : Form
                     var secondary = payload.TryGetProperty("secondary", out var sc) ? sc.GetString() ?? "" : "";
                     if (!DnsLocal.SafeName(name))
                         error = "Bağdaştırıcı adı geçersiz.";
-                    else if (!automatic && !IsIpv4(primary))
+                    else if (!automatic && !DnsLocal.IsAddress(primary))
                         error = "Birincil DNS bir adres olmalı.";
-                    else if (!automatic && secondary.Length > 0 && !IsIpv4(secondary))
+                    else if (!automatic && secondary.Length > 0 && !DnsLocal.IsAddress(secondary))
                         error = "İkincil DNS bir adres olmalı ya da boş kalmalı.";
                     else
                         error = await Task.Run(() => DnsLocal.Write(name, automatic, primary, secondary)) ?? "";
@@ -70,7 +70,7 @@ internal sealed partial class MainForm : Form
                     var server = payload.TryGetProperty("server", out var s) ? s.GetString() ?? "Sistem" : "Sistem";
                     if (!DnsLocal.SafeHost(host))
                         output = "Çözümlenecek adres geçersiz.";
-                    else if (server != "Sistem" && !IsIpv4(server))
+                    else if (server != "Sistem" && !DnsLocal.IsAddress(server))
                         output = "DNS sunucusu bir adres olmalı.";
                     else
                     {

@@ -1,12 +1,21 @@
 using System;
+using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Net.Http;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Runtime.InteropServices;
+using Drarivio.Yardim.Shared;
 using Drarivio.Yardim.Ui;
 
 namespace Drarivio.Yardim.Customer;
@@ -26,6 +35,719 @@ internal sealed partial class MainForm : Form
     private static readonly Color ChipLive = Color.FromArgb(226, 244, 232);
 
     private static readonly System.Media.SoundPlayer AttentionChime = CreateAttentionChime();
+
+    private static readonly CultureInfo Turkish = CultureInfo.GetCultureInfo("tr-TR");
+    private static readonly JsonElement NoData = JsonDocument.Parse("{}").RootElement;
+
+    private readonly string _code;
+    private readonly Image? _logo;
+    private readonly Panel _header = new() { Dock = DockStyle.Top, Height = 56, BackColor = Color.White };
+    private readonly LinkLabel _stay = new() { AutoSize = true, LinkColor = Green, ActiveLinkColor = GreenDown };
+    private readonly Panel _closeAsk = new();
+    private readonly Panel _consent = new() { Dock = DockStyle.Top, Height = 38, Visible = false, BackColor = ChipLive };
+    private readonly Label _consentText = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0) };
+    private readonly Label _status = new() { Dock = DockStyle.Top, Height = 36, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Muted };
+    private readonly Label _time = new() { Dock = DockStyle.Top, Height = 20, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Muted };
+    private readonly Panel _transfer = new() { Dock = DockStyle.Top, Height = 30, Visible = false, Padding = new Padding(12, 4, 12, 4) };
+    private readonly Label _transferText = new() { Dock = DockStyle.Left, Width = 200, TextAlign = ContentAlignment.MiddleLeft };
+    private readonly ProgressBar _progress = new() { Dock = DockStyle.Fill, Maximum = 100 };
+    private readonly TextBox _chat = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Paper };
+    private readonly TextBox _box = new() { Dock = DockStyle.Fill };
+    private readonly Button _file = new() { Enabled = false };
+    private readonly Button _update = new();
+    private readonly Button _speedButton = new();
+    private readonly Button _clip = new();
+    private readonly Button _connect = new() { Visible = false };
+    private readonly ToolStripMenuItem _allow = new("Bağlantıya izin ver") { Enabled = false };
+    private readonly NotifyIcon _tray = new();
+    private readonly System.Windows.Forms.Timer _duration = new() { Interval = 1000 };
+    private readonly System.Windows.Forms.Timer _clipTimer = new() { Interval = 1000 };
+    private readonly SemaphoreSlim _send = new(1, 1);
+    private readonly CancellationTokenSource _life = new();
+    private CancellationTokenSource? _retry;
+    private ClientWebSocket? _socket;
+    private System.Windows.Forms.Timer? _shake;
+    private FilePipe.Receiver? _incoming;
+    private string _incomingId = "";
+    private string _phase = "offline";
+    private string _clipLast = "";
+    private DateTime _started;
+    private nint _outsideWindow;
+    private Task<SpeedReading>? _speedRun;
+    private SpeedReading? _speedReading;
+    private bool _allowExit;
+    private bool _userQuit;
+    private bool _shown;
+    private bool _booted;
+    private bool _updateBusy;
+    private bool _fileBusy;
+    private bool _speedBusy;
+    private bool _clipShare;
+
+    public MainForm()
+    {
+        _code = LoadCode(Path.Combine(SelfHost.Folder, "code.txt"));
+        _logo = Logo();
+        Text = "Drarivio Destek";
+        Icon = WindowIcon();
+        StartPosition = FormStartPosition.CenterScreen;
+        ClientSize = new Size(440, 600);
+        MinimumSize = new Size(400, 520);
+        BackColor = Canvas;
+        ForeColor = Ink;
+        Font = new Font("Segoe UI", 9f);
+
+        _header.Paint += (_, e) => PaintLogo(e.Graphics, new Size(_header.Width / 2, _header.Height), _logo);
+        _header.Resize += OnLayoutHeaderLink;
+        _stay.Text = StayCaption(SelfHost.Installed());
+        _stay.LinkClicked += OnStayCountdownClicked;
+        _header.Controls.Add(_stay);
+
+        MountCloseAsk();
+
+        Button accept = new();
+        Button decline = new();
+        StyleButton(accept, "Kabul", true);
+        StyleButton(decline, "Reddet", false);
+        accept.Width = 72;
+        decline.Width = 72;
+        accept.Dock = DockStyle.Right;
+        decline.Dock = DockStyle.Right;
+        accept.Click += OnAcceptConsentClicked;
+        decline.Click += OnDeclineConsentClicked;
+        _consent.Controls.Add(_consentText);
+        _consent.Controls.Add(decline);
+        _consent.Controls.Add(accept);
+
+        Label caption = new() { Text = "Destek kodunuz", Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.BottomCenter, ForeColor = Muted };
+        Label code = new() { Text = _code, Dock = DockStyle.Top, Height = 54, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 28f, FontStyle.Bold), ForeColor = Green };
+
+        FlowLayoutPanel actions = new() { Dock = DockStyle.Top, Height = 72, Padding = new Padding(8, 4, 8, 0) };
+        StyleButton(_file, "Dosya gönder", true);
+        StyleButton(_update, "Güncelleme", false);
+        StyleButton(_speedButton, "Hız testi", false);
+        StyleButton(_clip, "Pano paylaşımı kapalı", false);
+        StyleButton(_connect, "Bağlan", true);
+        _file.Width = 120;
+        _update.Width = 100;
+        _speedButton.Width = 120;
+        _clip.Width = 150;
+        _connect.Width = 100;
+        _file.Click += OnSendFileClicked;
+        _update.Click += OnActionRequested;
+        _speedButton.Click += OnLocalSpeedClicked;
+        _speedButton.EnabledChanged += OnSpeedCaptionRequested;
+        _clip.Click += OnWatchClipboardClicked;
+        _connect.Click += OnStartClientClicked;
+        actions.Controls.AddRange(new Control[] { _file, _speedButton, _update, _clip, _connect });
+
+        _transfer.Controls.Add(_progress);
+        _transfer.Controls.Add(_transferText);
+
+        Panel chatArea = new() { Dock = DockStyle.Fill, Padding = new Padding(12, 4, 12, 12) };
+        Panel entry = new() { Dock = DockStyle.Bottom, Height = 34, Padding = new Padding(0, 6, 0, 0) };
+        Button send = new();
+        StyleButton(send, "Gönder", true);
+        send.Width = 80;
+        send.Dock = DockStyle.Right;
+        send.Click += OnSendChatClicked;
+        _box.KeyDown += OnChatKeyDown;
+        entry.Controls.Add(_box);
+        entry.Controls.Add(send);
+        FlowLayoutPanel chatTools = new() { Dock = DockStyle.Top, Height = 34, FlowDirection = FlowDirection.RightToLeft };
+        Button clear = new();
+        Button save = new();
+        StyleButton(clear, "Temizle", false);
+        StyleButton(save, "Kaydet", false);
+        clear.Width = 80;
+        save.Width = 80;
+        clear.Click += OnClearChatClicked;
+        save.Click += OnSaveChatClicked;
+        chatTools.Controls.Add(clear);
+        chatTools.Controls.Add(save);
+        chatArea.Controls.Add(Frame(_chat));
+        chatArea.Controls.Add(entry);
+        chatArea.Controls.Add(chatTools);
+
+        // Docking starts from the control added last, so the top rows are added bottom-up.
+        Controls.Add(chatArea);
+        Controls.Add(_transfer);
+        Controls.Add(actions);
+        Controls.Add(_time);
+        Controls.Add(_status);
+        Controls.Add(code);
+        Controls.Add(caption);
+        Controls.Add(_consent);
+        Controls.Add(_closeAsk);
+        Controls.Add(_header);
+
+        _allow.Click += OnSecondActionRequested;
+        ContextMenuStrip menu = new();
+        menu.Items.Add(_allow);
+        _tray.Icon = Icon;
+        _tray.Text = "Drarivio Destek";
+        _tray.ContextMenuStrip = menu;
+        _tray.DoubleClick += (_, _) => ComeForward();
+        _tray.Visible = true;
+
+        _duration.Tick += OnDurationTick;
+        _clipTimer.Tick += async (_, _) => await ShareClipboardAsync();
+        Load += async (_, _) => await OnLoadedAsync();
+        Shown += OnShowAtStartup;
+        Resize += OnResizeHideToTray;
+        FormClosing += OnFormClosing;
+        Deactivate += OnRememberOutside;
+        InputBroker.Start(Dispatch);
+    }
+
+    /// <summary>A speed measurement: the text for the technician and Mbit/s, 0 when it failed.</summary>
+    sealed class SpeedReading
+    {
+        public SpeedReading(string text, double measure)
+        {
+            Text = text;
+            Measure = measure;
+        }
+
+        public string Text { get; }
+        public double Measure { get; }
+    }
+
+    void SetStatus(string text, bool ok)
+    {
+        _status.Text = text;
+        _status.ForeColor = ok ? Muted : Danger;
+    }
+
+    void AddChat(string who, string text)
+    {
+        _chat.AppendText((_chat.TextLength > 0 ? Environment.NewLine : "") + DateTime.Now.ToString("HH:mm") + "  " + who + ": " + text);
+    }
+
+    void ShowTransfer(bool visible, string name, int percent)
+    {
+        _transfer.Visible = visible;
+        _transferText.Text = name + "  %" + percent;
+        _progress.Value = Math.Max(0, Math.Min(100, percent));
+    }
+
+    void FinishTransfer(string text, bool ok)
+    {
+        _transfer.Visible = false;
+        SetStatus(text, ok);
+    }
+
+    void HideToTray()
+    {
+        Hide();
+        _tray.ShowBalloonTip(3000, "Drarivio Destek", "Program arka planda çalışıyor.", ToolTipIcon.Info);
+    }
+
+    void ShowFromTray()
+    {
+        Show();
+        if (WindowState == FormWindowState.Minimized)
+        {
+            WindowState = FormWindowState.Normal;
+        }
+    }
+
+    void ShowAtStartup()
+    {
+        _shown = true;
+        BringForward();
+    }
+
+    void LayoutHeaderLink()
+    {
+        _stay.Location = new Point(_header.Width - _stay.Width - 12, (_header.Height - _stay.Height) / 2);
+    }
+
+    void TickDuration()
+    {
+        _time.Text = _phase == "active" ? "Oturum süresi: " + (DateTime.Now - _started).ToString(@"hh\:mm\:ss") : "";
+    }
+
+    void SetPhase(string phase)
+    {
+        _phase = phase;
+        _file.Enabled = phase == "active" && !_fileBusy;
+        _connect.Visible = phase == "offline";
+        if (phase == "active")
+        {
+            _started = DateTime.Now;
+            _duration.Start();
+        }
+        else
+        {
+            _duration.Stop();
+        }
+        if (phase == "offline")
+        {
+            _consent.Visible = false;
+            _allow.Enabled = false;
+        }
+        TickDuration();
+    }
+
+    async Task ConsentAsync(bool ok)
+    {
+        _consent.Visible = false;
+        _allow.Enabled = false;
+        SetStatus(ok ? "Bağlantıya izin verildi." : "Bağlantı isteği reddedildi.", ok);
+        await SendAsync("consent", new { ok });
+    }
+
+    async Task SendAsync(string type, object data)
+    {
+        ClientWebSocket? socket = _socket;
+        if (socket == null || socket.State != WebSocketState.Open)
+        {
+            return;
+        }
+        try
+        {
+            await Wire.SendTextAsync(socket, Wire.Text(type, data), _send, CancellationToken.None);
+        }
+        catch (Exception)
+        {
+            // The connect loop notices a broken connection by itself.
+        }
+    }
+
+    async Task ConnectLoopAsync()
+    {
+        string server = ConfigurationManager.AppSettings["Server"] ?? "";
+        CancellationToken life = _life.Token;
+        while (!life.IsCancellationRequested)
+        {
+            ClientWebSocket socket = new();
+            try
+            {
+                await socket.ConnectAsync(new Uri(server), life);
+                _socket = socket;
+                await Wire.SendTextAsync(socket, Wire.Text("hello", new { code = _code, name = Environment.MachineName, user = Environment.UserName }), _send, life);
+                SetPhase("waiting");
+                SetStatus("Bağlandı. Destek kodunuz: " + _code, true);
+                string? message;
+                while ((message = await Wire.ReceiveTextAsync(socket, life)) != null)
+                {
+                    InputBroker.Deliver(message);
+                }
+            }
+            catch (Exception)
+            {
+                // A refused or dropped connection is explained below and tried again.
+            }
+            finally
+            {
+                _socket = null;
+                socket.Dispose();
+            }
+            if (life.IsCancellationRequested || IsDisposed)
+            {
+                break;
+            }
+            SetPhase("offline");
+            string? reason;
+            try
+            {
+                reason = await ServerProbe.ExplainAsync(server, life);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            SetStatus(reason ?? "Sunucu bağlantısı koptu.", false);
+            _retry = CancellationTokenSource.CreateLinkedTokenSource(life);
+            try
+            {
+                await Task.Delay(10000, _retry.Token);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+    }
+
+    Task StartClientAsync()
+    {
+        // The connect loop is waiting between tries; ending the wait connects at once.
+        _connect.Visible = false;
+        SetStatus("Sunucuya bağlanılıyor...", true);
+        _retry?.Cancel();
+        return Task.CompletedTask;
+    }
+
+    async Task LocalSpeedAsync()
+    {
+        ShowSpeedOnButton(await RunSpeedAsync());
+    }
+
+    async Task<SpeedReading> RunSpeedAsync()
+    {
+        // A request that comes while a measurement runs waits for that measurement.
+        if (_speedBusy && _speedRun != null)
+        {
+            return await _speedRun;
+        }
+        _speedBusy = true;
+        _speedButton.Enabled = false;
+        try
+        {
+            _speedRun = MeasureSpeedAsync();
+            return await _speedRun;
+        }
+        finally
+        {
+            _speedBusy = false;
+            _speedButton.Enabled = true;
+        }
+    }
+
+    static async Task<SpeedReading> MeasureSpeedAsync()
+    {
+        try
+        {
+            using HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
+            Stopwatch watch = Stopwatch.StartNew();
+            byte[] bytes = await http.GetByteArrayAsync(ConfigurationManager.AppSettings["SpeedUrl"]);
+            double measure = bytes.Length * 8 / Math.Max(watch.Elapsed.TotalSeconds, 0.001) / 1000000;
+            if (measure > 0)
+            {
+                return new SpeedReading("İndirme hızı: " + measure.ToString("0.0", Turkish) + " Mbit/sn", measure);
+            }
+        }
+        catch (Exception)
+        {
+        }
+        return new SpeedReading("Hız ölçülemedi.", 0);
+    }
+
+    void ShowSpeedOnButton(SpeedReading reading)
+    {
+        _speedReading = reading;
+        ApplySpeedCaption();
+        SetStatus(reading.Text, reading.Measure > 0);
+    }
+
+    void ApplySpeedCaption()
+    {
+        _speedButton.Text = !_speedButton.Enabled ? "Ölçülüyor…"
+            : _speedReading == null ? "Hız testi"
+            : _speedReading.Measure > 0 ? _speedReading.Measure.ToString("0.0", Turkish) + " Mbit/sn"
+            : "Hız ölçülemedi";
+    }
+
+    void WatchClipboard()
+    {
+        _clipShare = !_clipShare;
+        _clip.Text = _clipShare ? "Pano paylaşımı açık" : "Pano paylaşımı kapalı";
+        if (_clipShare)
+        {
+            TryGetClipboard(out _clipLast);
+            _clipTimer.Start();
+        }
+        else
+        {
+            _clipTimer.Stop();
+        }
+    }
+
+    async Task ShareClipboardAsync()
+    {
+        if (_phase != "active" || !TryGetClipboard(out string text) || text == _clipLast)
+        {
+            return;
+        }
+        _clipLast = text;
+        await SendAsync("clipboard", new { text });
+    }
+
+    static System.Media.SoundPlayer CreateAttentionChime()
+    {
+        // A quarter-second 880 Hz tone that fades out, as a 16-bit mono WAV in memory.
+        const int rate = 22050;
+        int samples = rate / 4;
+        MemoryStream wave = new();
+        using (BinaryWriter writer = new(wave, Encoding.ASCII, true))
+        {
+            writer.Write("RIFF".ToCharArray());
+            writer.Write(36 + samples * 2);
+            writer.Write("WAVEfmt ".ToCharArray());
+            writer.Write(16);
+            writer.Write((short)1);
+            writer.Write((short)1);
+            writer.Write(rate);
+            writer.Write(rate * 2);
+            writer.Write((short)2);
+            writer.Write((short)16);
+            writer.Write("data".ToCharArray());
+            writer.Write(samples * 2);
+            for (int i = 0; i < samples; i++)
+            {
+                writer.Write((short)(Math.Sin(2 * Math.PI * 880 * i / rate) * 12000 * (1 - i / (double)samples)));
+            }
+        }
+        wave.Position = 0;
+        return new System.Media.SoundPlayer(wave);
+    }
+
+    static void Chime()
+    {
+        try
+        {
+            AttentionChime.Play();
+        }
+        catch (Exception)
+        {
+            // A machine without a sound device stays silent.
+        }
+    }
+
+    /// <summary>Handles one message from the server, in the order they arrive.</summary>
+    void Dispatch(string message)
+    {
+        if (IsDisposed)
+        {
+            return;
+        }
+        string type;
+        JsonElement data;
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(message);
+            type = document.RootElement.TryGetProperty("type", out JsonElement t) && t.ValueKind == JsonValueKind.String ? t.GetString()! : "";
+            data = document.RootElement.TryGetProperty("data", out JsonElement d) && d.ValueKind == JsonValueKind.Object ? d.Clone() : NoData;
+        }
+        catch (JsonException)
+        {
+            return;
+        }
+        string Field(string name) => data.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
+        long Number(string name) => data.TryGetProperty(name, out JsonElement value) && value.TryGetInt64(out long number) ? number : -1;
+        switch (type)
+        {
+            case "consent":
+                _consentText.Text = Field("tech") + " bağlanmak istiyor";
+                _consent.Visible = true;
+                _allow.Enabled = true;
+                Chime();
+                KeepForward();
+                if (!Visible)
+                {
+                    _tray.ShowBalloonTip(5000, "Drarivio Destek", _consentText.Text, ToolTipIcon.Info);
+                }
+                break;
+            case "session":
+                bool active = Field("state") == "active";
+                SetPhase(active ? "active" : "waiting");
+                SetStatus(active ? Field("tech") + " bağlandı." : "Oturum sona erdi.", true);
+                break;
+            case "chat":
+                AddChat("Teknisyen", Field("text"));
+                break;
+            case "fileStart" when Field("from") == "tech":
+                ReceiveFile(Field("id"), FilePipe.SafeName(Field("name")), Number("size"));
+                break;
+            case "fileChunk":
+                ReceiveChunk(Field("id"), (int)Number("seq"), Field("data"));
+                break;
+            case "dns":
+                _ = HandleDnsAsync(data);
+                break;
+            case "tasks":
+                _ = HandleTasksAsync();
+                break;
+            case "closeTask":
+                _ = CloseTaskAsync((int)Number("pid"), Field("name"));
+                break;
+            case "system":
+                _ = HandleSystemInfoAsync();
+                break;
+            case "outlook":
+                _ = HandleOutlookInfoAsync();
+                break;
+            case "publicIp":
+                _ = HandlePublicIpInfoAsync();
+                break;
+            case "speed":
+                _ = HandleSpeedAsync();
+                break;
+            case "elevate":
+                _ = ElevateAsync();
+                break;
+            case "openUrl":
+                _ = OpenUrlAsync(Field("url"));
+                break;
+            case "clipboard":
+                _clipLast = Field("text");
+                TrySetClipboard(_clipLast);
+                break;
+            case "attention":
+                KeepForward();
+                Chime();
+                FLASHWINFO flash = new() { cbSize = (uint)Marshal.SizeOf(typeof(FLASHWINFO)), hwnd = Handle, dwFlags = 15, uCount = 5 };
+                FlashWindowEx(ref flash);
+                Shake();
+                break;
+        }
+    }
+
+    void ReceiveFile(string id, string? name, long size)
+    {
+        _incoming?.Dispose();
+        _incoming = null;
+        if (name == null || size < 0)
+        {
+            SetStatus("Gelen dosyanın adı geçersiz.", false);
+            return;
+        }
+        try
+        {
+            _incoming = new FilePipe.Receiver(Downloads.Folder, name, size);
+        }
+        catch (Exception)
+        {
+            FinishTransfer("Dosya alınamadı.", false);
+            return;
+        }
+        _incomingId = id;
+        ShowTransfer(true, name, 0);
+        ReceiveChunk(id, -1, "");
+    }
+
+    /// <summary>Writes one chunk of the file being received; a seq of -1 only checks for the end.</summary>
+    void ReceiveChunk(string id, int seq, string data)
+    {
+        FilePipe.Receiver? incoming = _incoming;
+        if (incoming == null || id != _incomingId)
+        {
+            return;
+        }
+        string name = Path.GetFileName(incoming.Path);
+        try
+        {
+            if (seq >= 0 && !incoming.Add(seq, data))
+            {
+                throw new InvalidDataException();
+            }
+        }
+        catch (Exception)
+        {
+            incoming.Dispose();
+            _incoming = null;
+            FinishTransfer("Dosya alınamadı: " + name, false);
+            return;
+        }
+        if (!incoming.Complete)
+        {
+            ShowTransfer(true, name, FilePipe.Percent(incoming.Received, incoming.Size));
+            return;
+        }
+        _incoming = null;
+        FinishTransfer("Dosya alındı: " + name, true);
+        Downloads.Reveal(incoming.Path);
+    }
+
+    async Task CloseTaskAsync(int pid, string name)
+    {
+        string? error = await Task.Run(() => Tasks.Close(pid, name));
+        await SendAsync("closeTaskInfo", new { ok = error == null, error = error ?? "" });
+        await HandleTasksAsync();
+    }
+
+    async Task ElevateAsync()
+    {
+        using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+        {
+            if (new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
+            {
+                await HandleElevateAsync(true, "");
+                return;
+            }
+        }
+        try
+        {
+            Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas" })?.Dispose();
+        }
+        catch (Win32Exception)
+        {
+            await HandleElevateAsync(false, "Yönetici izni verilmedi.");
+            return;
+        }
+        await HandleElevateAsync(true, "");
+        SelfHost.PrepareRelaunch();
+        _allowExit = true;
+        Close();
+    }
+
+    async Task OpenUrlAsync(string url)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        {
+            await HandleOpenUrlAsync(false, "Yalnız http ve https adresleri açılır.");
+            return;
+        }
+        try
+        {
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose();
+        }
+        catch (Exception)
+        {
+            await HandleOpenUrlAsync(false, "Adres açılamadı.");
+            return;
+        }
+        await HandleOpenUrlAsync(true, "");
+    }
+
+    void Shake()
+    {
+        _shake?.Stop();
+        _shake?.Dispose();
+        Point origin = Location;
+        int step = 0;
+        System.Windows.Forms.Timer shake = new() { Interval = 30 };
+        shake.Tick += (_, _) =>
+        {
+            if (++step > 12)
+            {
+                shake.Stop();
+                Location = origin;
+                return;
+            }
+            Location = new Point(origin.X + (step % 2 == 0 ? 6 : -6), origin.Y);
+        };
+        _shake = shake;
+        shake.Start();
+    }
+
+    [DllImport("user32.dll")]
+    static extern nint GetForegroundWindow();
+
+    [DllImport("user32.dll")]
+    static extern bool IsWindow(nint window);
+
+    [DllImport("user32.dll")]
+    static extern uint GetWindowThreadProcessId(nint window, IntPtr process);
+
+    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
+    static extern uint WindowProcess(nint window, out uint process);
+
+    [DllImport("kernel32.dll")]
+    static extern uint GetCurrentThreadId();
+
+    [DllImport("user32.dll")]
+    static extern bool AttachThreadInput(uint attach, uint attachTo, bool on);
+
+    [DllImport("user32.dll")]
+    static extern bool SetForegroundWindow(nint window);
+
+    [DllImport("user32.dll")]
+    static extern bool ShowWindow(nint window, int command);
+
+    [DllImport("user32.dll")]
+    static extern bool FlashWindowEx(ref FLASHWINFO info);
 
     async Task CheckUpdateAsync(Button button)
     {
@@ -50,7 +772,7 @@ internal sealed partial class MainForm : Form
             }
             if (!button.IsDisposed)
             {
-                button.Text = result == SelfUpdate.Result.Latest ? "Güncelleme" : "Tekrar dene";
+                button.Text = result == SelfUpdate.Result.Current ? "Güncelleme" : "Tekrar dene";
             }
         }
         finally
@@ -464,6 +1186,11 @@ internal sealed partial class MainForm : Form
 
     async void OnChatKeyDown(object a, KeyEventArgs e)
     {
+        if (e.KeyCode != Keys.Enter)
+        {
+            return;
+        }
+        e.SuppressKeyPress = true;
         await SendChatAsync();
     }
 
@@ -479,7 +1206,7 @@ internal sealed partial class MainForm : Form
 
     async void OnSendFileClicked(object a, EventArgs b)
     {
-        await SendFileAsync();
+        await ChooseUploadAsync();
     }
 
     async void OnLocalSpeedClicked(object a, EventArgs b)

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -61,12 +62,13 @@ namespace Drarivio.Yardim.Customer
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
+                string updateBase = ConfigurationManager.AppSettings["UpdateBase"] ?? "https://updates.example/downloads/";
                 var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
                 string remote;
                 try
                 {
                     remote = (await http.GetStringAsync(
-                        "https://updates.example/downloads/drarivio-destek.version?t=" + DateTime.UtcNow.Ticks))
+                        updateBase + "drarivio-destek.version?t=" + DateTime.UtcNow.Ticks))
                         .Trim().Trim('\uFEFF');
                 }
                 finally { http.Dispose(); }
@@ -81,7 +83,7 @@ namespace Drarivio.Yardim.Customer
                 try
                 {
                     bytes = await http.GetByteArrayAsync(
-                        "https://updates.example/downloads/drarivio-destek.exe?t=" + DateTime.UtcNow.Ticks);
+                        updateBase + "drarivio-destek.exe?t=" + DateTime.UtcNow.Ticks);
                 }
                 finally { http.Dispose(); }
 

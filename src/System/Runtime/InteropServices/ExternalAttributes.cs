@@ -20,6 +20,14 @@ namespace System.Runtime.InteropServices
         /// <summary>Yerel çağrının son hata kodunu saklayıp saklamadığı.</summary>
         public bool SetLastError { get; set; }
     }
+
+    /// <summary>Yerel çağrılarda dizgelerin dönüştürme biçimi.</summary>
+    internal enum StringMarshalling
+    {
+        Custom = 0,
+        Utf8 = 1,
+        Utf16 = 2
+    }
 }
 
 namespace System.Runtime.CompilerServices
