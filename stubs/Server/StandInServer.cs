@@ -30,6 +30,7 @@ namespace Drarivio.Yardim.Server
         public StandInServer(int port, string folder)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             Folder = folder;
         }
 
@@ -95,11 +96,11 @@ namespace Drarivio.Yardim.Server
             }
         }
 
-        /// <summary>Forgets the messages of that type not taken yet.</summary>
-        public void Forget(string type)
+        /// <summary>Forgets the messages of that type (of every type when null) not taken yet.</summary>
+        public void Forget(string? type = null)
         {
             lock (inbox)
-                inbox.RemoveAll(item => item.Key == type);
+                inbox.RemoveAll(item => type == null || item.Key == type);
         }
 
         public void Dispose()

@@ -99,6 +99,7 @@ internal sealed partial class MainForm : Form
 
         _header.Paint += (_, e) => PaintLogo(e.Graphics, new Size(_header.Width / 2, _header.Height), _logo);
         _header.Resize += OnLayoutHeaderLink;
+        _stay.SizeChanged += OnLayoutHeaderLink;
         _stay.Text = StayCaption(SelfHost.Installed());
         _stay.LinkClicked += OnStayCountdownClicked;
         _header.Controls.Add(_stay);
@@ -245,11 +246,15 @@ internal sealed partial class MainForm : Form
 
     void ShowFromTray()
     {
+        // Showing a minimized window resizes it before its state is restored; _shown is cleared
+        // meanwhile so that this resize does not hide it to the tray again.
+        _shown = false;
         Show();
         if (WindowState == FormWindowState.Minimized)
         {
             WindowState = FormWindowState.Normal;
         }
+        _shown = true;
     }
 
     void ShowAtStartup()
@@ -433,7 +438,7 @@ internal sealed partial class MainForm : Form
 
     void ApplySpeedCaption()
     {
-        _speedButton.Text = !_speedButton.Enabled ? "Ölçülüyor…"
+        _speedButton.Text = _speedBusy ? "Ölçülüyor…"
             : _speedReading == null ? "Hız testi"
             : _speedReading.Measure > 0 ? _speedReading.Measure.ToString("0.0", Turkish) + " Mbit/sn"
             : "Hız ölçülemedi";
