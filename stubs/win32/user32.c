@@ -88,6 +88,32 @@ static unsigned long cardinal(Display *d, Window w, const char *name)
     return value;
 }
 
+/* Under a window manager a top-level window sits inside its frame: the client is the window
+   below that carries WM_STATE. */
+static Window client_of(Display *d, Window w, int depth)
+{
+    Atom type;
+    int format;
+    unsigned long count, after;
+    unsigned char *data = NULL;
+    if (XGetWindowProperty(d, w, XInternAtom(d, "WM_STATE", False), 0, 0, False, AnyPropertyType, &type, &format, &count, &after, &data) == Success && type != None)
+    {
+        if (data != NULL)
+            XFree(data);
+        return w;
+    }
+    if (data != NULL)
+        XFree(data);
+    Window root, parent, *children = NULL, found = 0;
+    unsigned int n = 0;
+    if (depth > 0 && XQueryTree(d, w, &root, &parent, &children, &n))
+        for (unsigned int i = 0; i < n && found == 0; i++)
+            found = client_of(d, children[i], depth - 1);
+    if (children != NULL)
+        XFree(children);
+    return found;
+}
+
 int EnumWindows(EnumWindowsProc callback, intptr_t lparam)
 {
     Display *d = enter();
@@ -96,6 +122,12 @@ int EnumWindows(EnumWindowsProc callback, intptr_t lparam)
     Window root, parent, *children = NULL;
     unsigned int count = 0;
     XQueryTree(d, DefaultRootWindow(d), &root, &parent, &children, &count);
+    for (unsigned int i = 0; i < count; i++)
+    {
+        Window client = client_of(d, children[i], 2);
+        if (client != 0)
+            children[i] = client;
+    }
     leave(1);
     /* The callback runs without the lock, since it calls back into this library. */
     for (unsigned int i = 0; i < count; i++)
@@ -244,6 +276,8 @@ uintptr_t GetForegroundWindow(void)
     }
     if (focus == PointerRoot || focus == root)
         focus = 0;
+    else if (focus != 0 && client_of(d, focus, 2) != 0)
+        focus = client_of(d, focus, 2);
     XSync(d, False);
     XSetErrorHandler(previous);
     if (failed)

@@ -12,7 +12,7 @@ namespace Drarivio.Yardim.Shared
     /// Müşteri ile sunucu arasındaki iletiler: her ileti bir metin çerçevesinde
     /// {"type":…,"data":…} biçiminde JSON'dur.
     /// </summary>
-    public static class Wire
+    internal static class Wire
     {
         public static string Text(string type, object data)
         {
