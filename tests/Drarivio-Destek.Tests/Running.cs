@@ -66,6 +66,13 @@ namespace Drarivio.Yardim.Tests
             return server;
         }
 
+        /// <summary>Sends a request as the technician and waits for its answer.</summary>
+        public JsonElement Ask(string type, object data, string answer)
+        {
+            Server.SendAsync(type, data).Wait();
+            return Server.Next(answer);
+        }
+
         public T Do<T>(Func<T> work) => (T)Form.Invoke(work);
 
         public void Do(Action work) => Form.Invoke(work);
