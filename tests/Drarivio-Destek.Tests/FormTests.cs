@@ -150,6 +150,8 @@ namespace Drarivio.Yardim.Tests
         public void Close_AsksFirstHidesToTheTrayAndQuitsOnEvet()
         {
             File.Delete(Path.Combine(SelfHost.Folder, "pause"));
+            // An update test earlier in this process leaves it marked as relaunching.
+            typeof(SelfHost).GetProperty("Relaunching")!.SetValue(null, false);
             using var app = new Running();
             app.Do(() => app.Form.Close());
             app.Until(() => app.Get<Panel>("_closeAsk").Visible, "close question");
