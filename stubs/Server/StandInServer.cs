@@ -96,11 +96,11 @@ namespace Drarivio.Yardim.Server
             }
         }
 
-        /// <summary>Forgets the messages of that type (of every type when null) not taken yet.</summary>
-        public void Forget(string? type = null)
+        /// <summary>Forgets the messages not taken yet.</summary>
+        public void Forget()
         {
             lock (inbox)
-                inbox.RemoveAll(item => type == null || item.Key == type);
+                inbox.Clear();
         }
 
         public void Dispose()

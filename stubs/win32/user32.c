@@ -58,7 +58,7 @@ static Display *enter(void)
     return display;
 }
 
-static int leave(int result)
+static uintptr_t leave(uintptr_t result)
 {
     XSync(display, False);
     XSetErrorHandler(previous);
@@ -204,7 +204,7 @@ uint32_t GetWindowThreadProcessId(uintptr_t hwnd, uint32_t *process)
     if (d == NULL)
         return 0;
     unsigned long pid = hwnd != 0 ? cardinal(d, hwnd, "_NET_WM_PID") : 0;
-    pid = leave((int)pid);
+    pid = leave(pid);
     if (process != NULL)
         *process = (uint32_t)pid;
     /* A window's thread is taken to be its process's main thread, whose id is the pid. */
@@ -230,12 +230,7 @@ uintptr_t GetWindow(uintptr_t hwnd, uint32_t command)
     Window owner = 0;
     if (command == 4 && hwnd != 0)
         XGetTransientForHint(d, hwnd, &owner);
-    XSync(d, False);
-    XSetErrorHandler(previous);
-    if (failed)
-        owner = 0;
-    pthread_mutex_unlock(&lock);
-    return owner;
+    return leave(owner);
 }
 
 /* A window answers when the X server still knows it. */
@@ -278,12 +273,7 @@ uintptr_t GetForegroundWindow(void)
         focus = 0;
     else if (focus != 0 && client_of(d, focus, 2) != 0)
         focus = client_of(d, focus, 2);
-    XSync(d, False);
-    XSetErrorHandler(previous);
-    if (failed)
-        focus = 0;
-    pthread_mutex_unlock(&lock);
-    return focus;
+    return leave(focus);
 }
 
 int SetForegroundWindow(uintptr_t hwnd)

@@ -41,8 +41,8 @@ namespace Drarivio.Yardim.Tests
         {
             using var app = new Running();
             using var xterm = Process.Start("xterm", "-T \"Hesap Makinesi\"");
-            RuleTests.Until(() => app.Ask("tasks", new { }, "tasksInfo").GetProperty("tasks").EnumerateArray()
-                .Any(t => t.GetProperty("pid").GetInt32() == xterm!.Id && t.GetProperty("title").GetString() == "Hesap Makinesi"));
+            Running.Wait(() => app.Ask("tasks", new { }, "tasksInfo").GetProperty("tasks").EnumerateArray()
+                .Any(t => t.GetProperty("pid").GetInt32() == xterm!.Id && t.GetProperty("title").GetString() == "Hesap Makinesi"), "xterm listed");
 
             var refused = app.Ask("closeTask", new { pid = xterm!.Id, name = "csrss" }, "closeTaskInfo");
             Assert.Equal("Bu program kapatılamaz.", refused.GetProperty("error").GetString());

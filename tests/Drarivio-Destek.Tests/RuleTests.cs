@@ -184,13 +184,13 @@ namespace Drarivio.Yardim.Tests
                 FormTests.RemoveService();
             Assert.Equal("off", SelfHost.State());
             SelfHost.Prompt(false);
-            Until(SelfHost.Installed);
+            Running.Wait(SelfHost.Installed, "service registered");
             SelfHost.PauseUntilLogon();
             Assert.Equal("paused", SelfHost.State());
             SelfHost.ClearPause();
             Assert.Equal("on", SelfHost.State());
             SelfHost.Prompt(true);
-            Until(() => !SelfHost.Installed());
+            Running.Wait(() => !SelfHost.Installed(), "service removed");
 
             File.WriteAllText(Path.Combine(SelfHost.Folder, "focus.req"), "1");
             Assert.True(SelfHost.ConsumeBringForward());
@@ -202,22 +202,12 @@ namespace Drarivio.Yardim.Tests
         {
             using var xterm = Process.Start("xterm", "-T \"Not Defteri\"");
             dynamic? row = null;
-            Until(() => (row = Tasks.List().Cast<dynamic>().FirstOrDefault(t => t.pid == xterm!.Id)) != null);
+            Running.Wait(() => (row = Tasks.List().Cast<dynamic>().FirstOrDefault(t => t.pid == xterm!.Id)) != null, "xterm listed");
             Assert.Equal("Not Defteri", (string)row!.title);
             Assert.Equal("xterm", (string)row.name);
             Assert.Equal("Bu program kapatılamaz.", Tasks.Close(xterm!.Id, "svchost"));
             Assert.Null(Tasks.Close(xterm.Id, "xterm"));
             Assert.True(xterm.WaitForExit(5000));
-        }
-
-        internal static void Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(15);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                Thread.Sleep(100);
-            }
         }
     }
 }

@@ -84,10 +84,13 @@ namespace Drarivio.Yardim.Tests
 
         public void Click(string button) => Form.BeginInvoke(new Action(() => Get<Button>(button).PerformClick()));
 
-        public void Until(Func<bool> condition, string what, int timeout = 15000)
+        /// <summary>Waits for a condition on the form's thread.</summary>
+        public void Until(Func<bool> condition, string what, int timeout = 15000) => Wait(() => Holds(condition), what, timeout);
+
+        public static void Wait(Func<bool> condition, string what, int timeout = 15000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeout);
-            while (!Holds(condition))
+            while (!condition())
             {
                 if (DateTime.UtcNow > end)
                     throw new TimeoutException("Not seen: " + what);
