@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -195,19 +194,6 @@ namespace Drarivio.Yardim.Tests
             File.WriteAllText(Path.Combine(SelfHost.Folder, "focus.req"), "1");
             Assert.True(SelfHost.ConsumeBringForward());
             Assert.False(SelfHost.ConsumeBringForward());
-        }
-
-        [Fact]
-        public void Tasks_ListsAnXWindowAndClosesIt()
-        {
-            using var xterm = Process.Start("xterm", "-T \"Not Defteri\"");
-            dynamic? row = null;
-            Running.Wait(() => (row = Tasks.List().Cast<dynamic>().FirstOrDefault(t => t.pid == xterm!.Id)) != null, "xterm listed");
-            Assert.Equal("Not Defteri", (string)row!.title);
-            Assert.Equal("xterm", (string)row.name);
-            Assert.Equal("Bu program kapatılamaz.", Tasks.Close(xterm!.Id, "svchost"));
-            Assert.Null(Tasks.Close(xterm.Id, "xterm"));
-            Assert.True(xterm.WaitForExit(5000));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Drarivio.Yardim.Tests
     {
         public const int Port = 5091;
         public static readonly string Files = Path.Combine(Path.GetTempPath(), "drarivio-test-files");
-        public static readonly string StubLog = "/tmp/drarivio-stubs.log";
+        public static readonly string StubLog = Environment.GetEnvironmentVariable("DRARIVIO_STUB_LOG") ?? "/tmp/drarivio-stubs.log";
         // Mono's WinForms posts awaited continuations to the first UI thread it saw, so every form
         // of the test run gets its message loop on this one thread, one after the other.
         private static readonly BlockingCollection<Action> Loops = new BlockingCollection<Action>();
@@ -32,6 +32,8 @@ namespace Drarivio.Yardim.Tests
 
         public Running()
         {
+            // Each form sees only what the stand-ins write during its own run.
+            File.WriteAllText(StubLog, "");
             Server = StartServer();
             Loops.Add(() =>
             {

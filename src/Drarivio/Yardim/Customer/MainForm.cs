@@ -539,10 +539,6 @@ internal sealed partial class MainForm : Form
                 _allow.Enabled = true;
                 Chime();
                 KeepForward();
-                if (!Visible)
-                {
-                    _tray.ShowBalloonTip(5000, "Drarivio Destek", _consentText.Text, ToolTipIcon.Info);
-                }
                 break;
             case "session":
                 bool active = Field("state") == "active";
