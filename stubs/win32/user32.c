@@ -73,6 +73,12 @@ static int exists(Display *d, Window w, XWindowAttributes *attributes)
     return w != 0 && XGetWindowAttributes(d, w, attributes) != 0;
 }
 
+static int viewable(Display *d, Window w)
+{
+    XWindowAttributes attributes;
+    return exists(d, w, &attributes) && attributes.map_state == IsViewable;
+}
+
 static unsigned long cardinal(Display *d, Window w, const char *name)
 {
     Atom type;
@@ -143,9 +149,7 @@ int IsWindowVisible(uintptr_t hwnd)
     Display *d = enter();
     if (d == NULL)
         return 0;
-    XWindowAttributes attributes;
-    int visible = exists(d, hwnd, &attributes) && attributes.map_state == IsViewable;
-    return leave(visible);
+    return leave(viewable(d, hwnd));
 }
 
 int IsWindow(uintptr_t hwnd)
@@ -281,8 +285,7 @@ int SetForegroundWindow(uintptr_t hwnd)
     Display *d = enter();
     if (d == NULL)
         return 0;
-    XWindowAttributes attributes;
-    int ok = exists(d, hwnd, &attributes) && attributes.map_state == IsViewable;
+    int ok = viewable(d, hwnd);
     if (ok)
     {
         XRaiseWindow(d, hwnd);

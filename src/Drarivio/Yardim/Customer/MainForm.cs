@@ -229,7 +229,7 @@ internal sealed partial class MainForm : Form
     {
         _transfer.Visible = visible;
         _transferText.Text = name + "  %" + percent;
-        _progress.Value = Math.Max(0, Math.Min(100, percent));
+        _progress.Value = percent;
     }
 
     void FinishTransfer(string text, bool ok)
