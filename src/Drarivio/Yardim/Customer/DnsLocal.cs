@@ -168,11 +168,13 @@ namespace Drarivio.Yardim.Customer
         {
             if (string.IsNullOrEmpty(text))
                 return false;
-            // The digit-and-dot check comes first because IPAddress.TryParse also accepts forms
-            // such as "1" or hex parts, which would reach netsh as written.
+            // The digit-and-dot check and the four parts come first because IPAddress.TryParse
+            // also accepts forms such as "1" or hex parts, which would reach netsh as written.
             foreach (char c in text)
                 if (!((c >= '0' && c <= '9') || c == '.'))
                     return false;
+            if (text.Split('.').Length != 4)
+                return false;
             IPAddress address;
             return IPAddress.TryParse(text, out address) && address.AddressFamily == AddressFamily.InterNetwork;
         }

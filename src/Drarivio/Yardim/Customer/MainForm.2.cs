@@ -28,8 +28,8 @@ internal sealed partial class MainForm : Form
         {
             // A missing or non-integer mark becomes 0. The technician side gets it back unchanged
             // to match the reply to its request.
-            var mark = payload.TryGetProperty("mark", out var m) && m.TryGetInt32(out var n) ? n : 0;
-            var op = payload.TryGetProperty("action", out var a) ? a.GetString() ?? "" : "";
+            var mark = payload.TryGetProperty("mark", out var m) && m.ValueKind == JsonValueKind.Number && m.TryGetInt32(out var n) ? n : 0;
+            var op = payload.TryGetProperty("action", out var a) && a.ValueKind == JsonValueKind.String ? a.GetString() ?? "" : "";
             var error = "";
             var output = "";
             var ok = false;

@@ -530,7 +530,7 @@ internal sealed partial class MainForm : Form
             return;
         }
         string Field(string name) => data.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
-        long Number(string name) => data.TryGetProperty(name, out JsonElement value) && value.TryGetInt64(out long number) ? number : -1;
+        long Number(string name) => data.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out long number) ? number : -1;
         switch (type)
         {
             case "consent":
