@@ -2,9 +2,9 @@ namespace System.Runtime.InteropServices
 {
     /// <summary>Bir yöntemin bağlandığı yerel kütüphaneyi tanımlar.</summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
-    internal sealed class NativeImportAttribute : Attribute
+    internal sealed class LibraryImportAttribute : Attribute
     {
-        public NativeImportAttribute(string libraryName)
+        public LibraryImportAttribute(string libraryName)
         {
             LibraryName = libraryName;
         }
@@ -44,9 +44,9 @@ namespace System.Runtime.CompilerServices
 namespace System.Diagnostics.CodeAnalysis
 {
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    internal sealed class NotNullWhenResultAttribute : Attribute
+    internal sealed class NotNullWhenAttribute : Attribute
     {
-        public NotNullWhenResultAttribute(bool returnValue)
+        public NotNullWhenAttribute(bool returnValue)
         {
             ReturnValue = returnValue;
         }
@@ -55,9 +55,9 @@ namespace System.Diagnostics.CodeAnalysis
     }
 
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    internal sealed class MaybeNullWhenResultAttribute : Attribute
+    internal sealed class MaybeNullWhenAttribute : Attribute
     {
-        public MaybeNullWhenResultAttribute(bool returnValue)
+        public MaybeNullWhenAttribute(bool returnValue)
         {
             ReturnValue = returnValue;
         }
@@ -68,9 +68,9 @@ namespace System.Diagnostics.CodeAnalysis
     [AttributeUsage(
         AttributeTargets.Property | AttributeTargets.Parameter | AttributeTargets.ReturnValue,
         AllowMultiple = true, Inherited = false)]
-    internal sealed class ParameterNameRefAttribute : Attribute
+    internal sealed class NotNullIfNotNullAttribute : Attribute
     {
-        public ParameterNameRefAttribute(string parameterName)
+        public NotNullIfNotNullAttribute(string parameterName)
         {
             ParameterName = parameterName;
         }
@@ -79,9 +79,9 @@ namespace System.Diagnostics.CodeAnalysis
     }
 
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    internal sealed class ReturnsOnParameterValueAttribute : Attribute
+    internal sealed class DoesNotReturnIfAttribute : Attribute
     {
-        public ReturnsOnParameterValueAttribute(bool parameterValue)
+        public DoesNotReturnIfAttribute(bool parameterValue)
         {
             ParameterValue = parameterValue;
         }
@@ -90,14 +90,14 @@ namespace System.Diagnostics.CodeAnalysis
     }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, Inherited = false, AllowMultiple = true)]
-    internal sealed class DependsOnMembersAttribute : Attribute
+    internal sealed class MemberNotNullAttribute : Attribute
     {
-        public DependsOnMembersAttribute(string member)
+        public MemberNotNullAttribute(string member)
         {
             Members = new string[] { member };
         }
 
-        public DependsOnMembersAttribute(params string[] members)
+        public MemberNotNullAttribute(params string[] members)
         {
             Members = members;
         }
