@@ -1155,37 +1155,37 @@ internal sealed partial class MainForm : Form
         graphics.DrawImage(image, new RectangleF(0, (box.Height - height) / 2, width, height));
     }
 
-    async void OnAcceptConsentClicked(object a, EventArgs b)
+    async void OnAcceptConsentClicked(object sender, EventArgs e)
     {
         await ConsentAsync(true);
     }
 
-    async void OnDeclineConsentClicked(object a, EventArgs b)
+    async void OnDeclineConsentClicked(object sender, EventArgs e)
     {
         await ConsentAsync(false);
     }
 
-    void OnLayoutHeaderLink(object a, EventArgs b)
+    void OnLayoutHeaderLink(object sender, EventArgs e)
     {
         LayoutHeaderLink();
     }
 
-    void OnClearChatClicked(object a, EventArgs b)
+    void OnClearChatClicked(object sender, EventArgs e)
     {
         ChatLog.Clear(_chat);
     }
 
-    async void OnSendChatClicked(object a, EventArgs b)
+    async void OnSendChatClicked(object sender, EventArgs e)
     {
         await SendChatAsync();
     }
 
-    void OnSaveChatClicked(object a, EventArgs b)
+    void OnSaveChatClicked(object sender, EventArgs e)
     {
         ChatLog.Save(this, _chat);
     }
 
-    async void OnChatKeyDown(object a, KeyEventArgs e)
+    async void OnChatKeyDown(object sender, KeyEventArgs e)
     {
         if (e.KeyCode != Keys.Enter)
         {
@@ -1195,32 +1195,32 @@ internal sealed partial class MainForm : Form
         await SendChatAsync();
     }
 
-    async void OnActionRequested(object a, EventArgs b)
+    async void OnActionRequested(object sender, EventArgs e)
     {
-        await CheckUpdateAsync((Button)a);
+        await CheckUpdateAsync((Button)sender);
     }
 
-    async void OnSecondActionRequested(object a, EventArgs b)
+    async void OnSecondActionRequested(object sender, EventArgs e)
     {
         await ConsentAsync(true);
     }
 
-    async void OnSendFileClicked(object a, EventArgs b)
+    async void OnSendFileClicked(object sender, EventArgs e)
     {
         await ChooseUploadAsync();
     }
 
-    async void OnLocalSpeedClicked(object a, EventArgs b)
+    async void OnLocalSpeedClicked(object sender, EventArgs e)
     {
         await LocalSpeedAsync();
     }
 
-    void OnSpeedCaptionRequested(object a, EventArgs b)
+    void OnSpeedCaptionRequested(object sender, EventArgs e)
     {
         ApplySpeedCaption();
     }
 
-    void OnStayCountdownClicked(object a, EventArgs b)
+    void OnStayCountdownClicked(object sender, EventArgs e)
     {
         // The installed state is read before prompting so the poll can tell when it flips. The
         // poll checks every 1.2 s for at most 20 ticks, about 24 s, and stops early once the state
@@ -1242,32 +1242,32 @@ internal sealed partial class MainForm : Form
         timer.Start();
     }
 
-    void OnDurationTick(object a, EventArgs b)
+    void OnDurationTick(object sender, EventArgs e)
     {
         TickDuration();
     }
 
-    void OnWatchClipboardClicked(object a, EventArgs b)
+    void OnWatchClipboardClicked(object sender, EventArgs e)
     {
         WatchClipboard();
     }
 
-    void OnRememberOutside(object a, EventArgs b)
+    void OnRememberOutside(object sender, EventArgs e)
     {
         RememberOutside();
     }
 
-    async void OnStartClientClicked(object a, EventArgs b)
+    async void OnStartClientClicked(object sender, EventArgs e)
     {
         await StartClientAsync();
     }
 
-    void OnShowAtStartup(object a, EventArgs b)
+    void OnShowAtStartup(object sender, EventArgs e)
     {
         ShowAtStartup();
     }
 
-    void OnResizeHideToTray(object a, EventArgs b)
+    void OnResizeHideToTray(object sender, EventArgs e)
     {
         // _shown keeps a minimize that happens before the first show from hiding the window to the
         // tray.
@@ -1277,7 +1277,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    void OnFormClosing(object? a, FormClosingEventArgs e)
+    void OnFormClosing(object? sender, FormClosingEventArgs e)
     {
         // Only a user-initiated close is intercepted: it is cancelled and the inline confirmation
         // is shown instead. Shutdown and other close reasons pass straight through.
