@@ -135,7 +135,7 @@ internal sealed partial class MainForm : Form
         _clip.Width = 150;
         _connect.Width = 100;
         _file.Click += OnSendFileClicked;
-        _update.Click += OnActionRequested;
+        _update.Click += OnUpdateClicked;
         _speedButton.Click += OnLocalSpeedClicked;
         _speedButton.EnabledChanged += OnSpeedCaptionRequested;
         _clip.Click += OnWatchClipboardClicked;
@@ -182,7 +182,7 @@ internal sealed partial class MainForm : Form
         Controls.Add(_closeAsk);
         Controls.Add(_header);
 
-        _allow.Click += OnSecondActionRequested;
+        _allow.Click += OnAllowClicked;
         ContextMenuStrip menu = new();
         menu.Items.Add(_allow);
         _tray.Icon = Icon;
@@ -787,7 +787,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    void QuitFromOffice()
+    void QuitFromCloseAsk()
     {
         if (IsDisposed)
         {
@@ -819,7 +819,7 @@ internal sealed partial class MainForm : Form
         yes.Click += (_, _) =>
         {
             _closeAsk.Visible = false;
-            QuitFromOffice();
+            QuitFromCloseAsk();
         };
         no.Click += (_, _) =>
         {
@@ -1195,12 +1195,12 @@ internal sealed partial class MainForm : Form
         await SendChatAsync();
     }
 
-    async void OnActionRequested(object sender, EventArgs e)
+    async void OnUpdateClicked(object sender, EventArgs e)
     {
         await CheckUpdateAsync((Button)sender);
     }
 
-    async void OnSecondActionRequested(object sender, EventArgs e)
+    async void OnAllowClicked(object sender, EventArgs e)
     {
         await ConsentAsync(true);
     }
