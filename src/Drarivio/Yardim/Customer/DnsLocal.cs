@@ -35,8 +35,7 @@ namespace Drarivio.Yardim.Customer
                     continue;
                 if (!virtualInterface && !wired && !wireless && !up)
                     continue;
-                DnsCard card;
-                card = new DnsCard();
+                DnsCard card = new DnsCard();
                 card.Name = device.Name;
                 // Sort key: 0 wired and up, 1 wireless and up, 2 wired but down, 3 wireless but
                 // down, 4 virtual or any other up adapter.

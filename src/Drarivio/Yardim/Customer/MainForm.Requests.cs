@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Principal;
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -121,7 +119,7 @@ internal sealed partial class MainForm : Form
                 // held before the exception is sent.
                 try { cards = DnsLocal.List(); } catch { }
             }
-            var items = cards.Select(item => new { name = item.Name, label = item.Label, servers = item.Servers }).Cast<object>().ToArray();
+            var items = cards.Select(item => new { name = item.Name, label = item.Label, servers = item.Servers }).ToArray();
             try
             {
                 // Send failures are ignored on purpose. The connection may have closed while the

@@ -4,8 +4,6 @@ using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Drawing.Text;
-using System.Diagnostics.Eventing.Reader;
 using Drarivio.Yardim.Shared;
 using Drarivio.Yardim.Ui;
 
