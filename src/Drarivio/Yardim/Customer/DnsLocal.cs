@@ -193,9 +193,9 @@ namespace Drarivio.Yardim.Customer
                 return new CacheResult(true, text.Length == 0 ? "ARP önbelleği temizlendi." : text);
             if (!NeedsElevation(text))
                 return new CacheResult(false, text.Length == 0 ? "ARP önbelleği temizlenemedi." : text);
-            string group = Run("netsh interface ip delete arpcache", true);
-            if (group != null)
-                return new CacheResult(false, group.Length == 0 ? "ARP önbelleği temizlenemedi." : group);
+            string error = Run("netsh interface ip delete arpcache", true);
+            if (error != null)
+                return new CacheResult(false, error.Length == 0 ? "ARP önbelleği temizlenemedi." : error);
             return new CacheResult(true, "ARP önbelleği temizlendi.");
         }
 
@@ -383,11 +383,11 @@ namespace Drarivio.Yardim.Customer
                 return "";
             // Low four bits of the fourth header byte are the response code; 3 means the name does
             // not exist.
-            int flags = buf[3] & 0x0F;
-            if (flags == 3)
+            int code = buf[3] & 0x0F;
+            if (code == 3)
                 return TypeName(expected) + "  yok";
-            if (flags != 0)
-                return TypeName(expected) + "  hata " + flags;
+            if (code != 0)
+                return TypeName(expected) + "  hata " + code;
             int answers = (buf[6] << 8) | buf[7];
             int offset = 12;
             int questions = (buf[4] << 8) | buf[5];
@@ -425,9 +425,9 @@ namespace Drarivio.Yardim.Customer
                 return "A  " + buf[offset] + "." + buf[offset + 1] + "." + buf[offset + 2] + "." + buf[offset + 3];
             if (type == 28 && length == 16)
             {
-                byte[] four = new byte[16];
-                Buffer.BlockCopy(buf, offset, four, 0, 16);
-                return "AAAA  " + new IPAddress(four);
+                byte[] address = new byte[16];
+                Buffer.BlockCopy(buf, offset, address, 0, 16);
+                return "AAAA  " + new IPAddress(address);
             }
             if (type == 15 && length >= 3)
             {

@@ -108,7 +108,7 @@ namespace Drarivio.Yardim.Customer
 
                 SelfHost.PrepareRelaunch();
 
-                string vbs = Path.Combine(Path.GetTempPath(), "drarivio-destek-update.ps1");
+                string script = Path.Combine(Path.GetTempPath(), "drarivio-destek-update.ps1");
                 string me = Application.ExecutablePath;
 
                 var ps = new StringBuilder();
@@ -125,19 +125,19 @@ namespace Drarivio.Yardim.Customer
                 ps.Append("    Set-Content -LiteralPath (Join-Path $focusDir 'focus.req') -Value '1' -Encoding ascii\r\n");
                 ps.Append("    Start-Process -FilePath $dst\r\n");
                 ps.Append("    Remove-Item -LiteralPath $src -Force -ErrorAction SilentlyContinue\r\n");
-                ps.Append("    Remove-Item -LiteralPath ").Append(Quote(vbs)).Append(" -Force -ErrorAction SilentlyContinue\r\n");
+                ps.Append("    Remove-Item -LiteralPath ").Append(Quote(script)).Append(" -Force -ErrorAction SilentlyContinue\r\n");
                 ps.Append("    exit 0\r\n");
                 ps.Append("  } catch {\r\n");
                 ps.Append("    Start-Sleep -Milliseconds 500\r\n");
                 ps.Append("  }\r\n");
                 ps.Append("}\r\n");
 
-                File.WriteAllText(vbs, ps.ToString(), new UTF8Encoding(true));
+                File.WriteAllText(script, ps.ToString(), new UTF8Encoding(true));
 
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "powershell.exe",
-                    Arguments = "-NoProfile -WindowStyle Hidden -ExecutionPolicy Bypass -File \"" + vbs + "\"",
+                    Arguments = "-NoProfile -WindowStyle Hidden -ExecutionPolicy Bypass -File \"" + script + "\"",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
